@@ -34,6 +34,12 @@ namespace AmoAutomation
 
         static void Main(string[] args)
         {
+            if (args.Length > 0 && args[0] == "sequential")
+            {
+                MainSequential(args);
+                return;
+            }
+
             // Connect to the data server (AS2012 Tabular instance)
             Server svr = new Server();
             svr.Connect("localhost\\TABULAR");

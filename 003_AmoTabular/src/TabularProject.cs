@@ -343,7 +343,7 @@ namespace AmoTabular
 						{
 							tempDimAttribute.KeyColumns[0].NullProcessing = NullProcessing.Preserve;
 							tempDimAttribute.AttributeRelationships.Clear();
-							if (!rowNumDimAttribute.AttributeRelationships.Contains(targetColumn))
+							if (!rowNumDimAttribute.AttributeRelationships.Contains(tempDimAttribute.ID))
 							{
 								rowNumDimAttribute.AttributeRelationships.Add(tempDimAttribute.ID);
 								rowNumDimAttribute.AttributeRelationships[tempDimAttribute.ID].OverrideBehavior = OverrideBehavior.Strong;

@@ -60,6 +60,7 @@ namespace AmoTests
         {
             TabularProject project = NewProject();
             project.CreateDatabase("AmoTest");
+            Assert.Single(project.Server.Databases);
 
             var server = new Server();
             server.Connect(@"BISM\Tabular");

@@ -71,13 +71,7 @@ namespace Microsoft.AnalysisServices
 		{
 			XElement batch = XElement.Parse("<Batch>" + string.Concat(CaptureLog) + "</Batch>");
 			CaptureLog.Clear();
-			var work = transaction ?? new Dictionary<string, XElement>(StringComparer.OrdinalIgnoreCase);
-			foreach (XElement command in batch.Elements())
-			{
-				Run(command, work);
-				if (!transactional && work != transaction) Save(work);
-			}
-			if (work != transaction) Save(work);
+			Execute(batch.Elements(), transactional);
 		}
 
 		internal static Server Of(ModelComponent component) => component.Ancestor<Server>() ?? throw new AmoException("The object is not on a server.");
@@ -112,16 +106,26 @@ namespace Microsoft.AnalysisServices
 				CaptureLog.Add(command.ToString());
 				return;
 			}
+			Execute(new[] { command }, true);
+		}
+
+		// Inside a transaction the changes wait for the commit; otherwise they are stored after each
+		// command, or once after all of them when transactional.
+		private void Execute(IEnumerable<XElement> commands, bool transactional)
+		{
 			var work = transaction ?? new Dictionary<string, XElement>(StringComparer.OrdinalIgnoreCase);
-			Run(command, work);
+			foreach (XElement command in commands)
+			{
+				Run(command, work);
+				if (!transactional && work != transaction) Save(work);
+			}
 			if (work != transaction) Save(work);
 		}
 
 		private void Run(XElement command, Dictionary<string, XElement> work)
 		{
 			string id = (string) command.Attribute("Database");
-			string file = Path.Combine(folder, id + ".xml");
-			if (!work.TryGetValue(id, out XElement stored) && File.Exists(file)) stored = XElement.Load(file);
+			if (!work.TryGetValue(id, out XElement stored) && File.Exists(FileOf(id))) stored = XElement.Load(FileOf(id));
 			if (command.Name == "Alter")
 			{
 				work[id] = command.Elements().Single();
@@ -148,10 +152,11 @@ namespace Microsoft.AnalysisServices
 		{
 			foreach (KeyValuePair<string, XElement> database in work)
 			{
-				string file = Path.Combine(folder, database.Key + ".xml");
-				if (database.Value == null) File.Delete(file);
-				else database.Value.Save(file);
+				if (database.Value == null) File.Delete(FileOf(database.Key));
+				else database.Value.Save(FileOf(database.Key));
 			}
 		}
+
+		private string FileOf(string databaseId) => Path.Combine(folder, databaseId + ".xml");
 	}
 }

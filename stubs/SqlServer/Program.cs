@@ -88,27 +88,24 @@ namespace SqlServer
             {
                 using (SqliteDataReader reader = new SqliteCommand(query, sqlite).ExecuteReader(CommandBehavior.SchemaOnly))
                 {
-                    var columns = new MemoryStream();
-                    var w = new BinaryWriter(columns);
+                    writer.Write((byte) 0x81);
+                    writer.Write((ushort) reader.FieldCount);
                     for (int i = 0; i < reader.FieldCount; i++)
                     {
                         string declared = reader.GetDataTypeName(i).ToLowerInvariant();
-                        w.Write(0);
-                        w.Write((ushort) 1);
+                        writer.Write(0);
+                        writer.Write((ushort) 1);
                         if (declared.Contains("int"))
                         {
-                            w.Write(new byte[] { 0x26, (byte) (declared.Contains("bigint") ? 8 : 4) });
+                            writer.Write(new byte[] { 0x26, (byte) (declared.Contains("bigint") ? 8 : 4) });
                         }
                         else
                         {
                             // NVARCHAR(4000): SQLite reports the declared type without its length.
-                            w.Write(new byte[] { 0xE7, 0x40, 0x1F, 0x09, 0x04, 0xD0, 0x00, 0x34 });
+                            writer.Write(new byte[] { 0xE7, 0x40, 0x1F, 0x09, 0x04, 0xD0, 0x00, 0x34 });
                         }
-                        BVarChar(w, reader.GetName(i));
+                        BVarChar(writer, reader.GetName(i));
                     }
-                    writer.Write((byte) 0x81);
-                    writer.Write((ushort) reader.FieldCount);
-                    writer.Write(columns.ToArray());
                 }
                 Done(writer, 0);
             }

@@ -165,5 +165,25 @@ namespace AmoTests
             var error = Assert.Throws<AmoException>(() => project.AddRelationship("DimProduct", "NoSuchColumn", "DimProductSubcategory", "ProductSubcategoryKey", true));
             Assert.Contains("IntermediateGranularityAttributeNotFound", error.Message);
         }
+
+        [Fact]
+        public void AddRelationship2ReferencesEachParentTableOnceThroughItsIntermediateColumn()
+        {
+            TabularProject project = NewProjectWithProductTables();
+            project.AddTable("AdventureWorksDW2012", "DimProductCategory", "SELECT ProductCategoryKey AS CategoryKey FROM DimProductCategory");
+            project.AddTable("AdventureWorksDW2012", "SubcategoryNames", "SELECT ProductSubcategoryKey, ProductCategoryKey FROM DimProductSubcategory");
+            // The category is reached from the subcategory both directly and through SubcategoryNames.
+            project.AddRelationship2("DimProductSubcategory", "ProductCategoryKey", "DimProductCategory", "CategoryKey", false);
+            project.AddRelationship2("DimProductSubcategory", "ProductSubcategoryKey", "SubcategoryNames", "ProductSubcategoryKey", false);
+            project.AddRelationship2("SubcategoryNames", "ProductCategoryKey", "DimProductCategory", "CategoryKey", false);
+            project.AddRelationship2("DimProduct", "ProductSubcategoryKey", "DimProductSubcategory", "ProductSubcategoryKey", true);
+
+            var dimensions = project.Database.Cubes[0].MeasureGroups["DimProduct"].Dimensions;
+            var category = (ReferenceMeasureGroupDimension) Assert.Single(dimensions, d => d.CubeDimensionID == "DimProductCategory");
+            Assert.Equal(("DimProductSubcategory", "ProductCategoryKey"), (category.IntermediateCubeDimensionID, category.IntermediateGranularityAttributeID));
+            var errors = new ValidationErrorCollection();
+            foreach (MeasureGroupDimension dimension in dimensions) dimension.Validate(errors, true);
+            Assert.Empty(errors);
+        }
     }
 }

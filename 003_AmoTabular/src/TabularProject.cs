@@ -505,12 +505,12 @@ namespace AmoTabular
 					List<Dimension> chaseRelationships = new List<Dimension>();
 					chaseRelationships.Add(Database.Dimensions[targetTable]);
 					// This is a breadth-first walk over relationships. A table already in the
-					// measure group is not queued again.
+					// measure group or already reached is not queued again.
 					while (chaseRelationships.Count() > 0)
 					{
 						foreach (Relationship r in chaseRelationships[0].Relationships)
 						{
-							if (!sourceMeasureGroup.Dimensions.Contains(r.ToRelationshipEnd.DimensionID))
+							if (!sourceMeasureGroup.Dimensions.Contains(r.ToRelationshipEnd.DimensionID) && !targetToFinalParentRelationships.Any(listed => string.Equals(listed.ToRelationshipEnd.DimensionID, r.ToRelationshipEnd.DimensionID, StringComparison.OrdinalIgnoreCase)))
 							{
 								targetToFinalParentRelationships.Add(r);
 								chaseRelationships.Add(Database.Dimensions[r.ToRelationshipEnd.DimensionID]);
@@ -527,8 +527,8 @@ namespace AmoTabular
 						{
 							MeasureGroupAttribute indirectMeasureGrpAttribute = new MeasureGroupAttribute(dimAttribute.Name);
 							// The granularity attribute is the one at the "to" end of that
-							// relationship. The intermediate table is the relationship's "from"
-							// table.
+							// relationship. The intermediate table and its granularity attribute
+							// are the relationship's "from" end.
 							if (rel2.ToRelationshipEnd.Attributes[0].AttributeID == dimAttribute.Name)
 							{
 								indirectMeasureGrpAttribute.Type = MeasureGroupAttributeType.Granularity;
@@ -538,7 +538,7 @@ namespace AmoTabular
 
 						((MeasureGroupDimension) indirectMeasureGroupDimension).CubeDimensionID = rel2.ToRelationshipEnd.DimensionID;
 						indirectMeasureGroupDimension.IntermediateCubeDimensionID = rel2.FromRelationshipEnd.DimensionID;
-						indirectMeasureGroupDimension.IntermediateGranularityAttributeID = rel2.ToRelationshipEnd.Attributes[0].AttributeID;
+						indirectMeasureGroupDimension.IntermediateGranularityAttributeID = rel2.FromRelationshipEnd.Attributes[0].AttributeID;
 						indirectMeasureGroupDimension.Materialization = ReferenceDimensionMaterialization.Indirect;
 						indirectMeasureGroupDimension.RelationshipID = rel2.ID;
 						sourceMeasureGroup.Dimensions.Add(indirectMeasureGroupDimension);

@@ -214,7 +214,7 @@ namespace AmoTabular
 						mgAttribute.KeyColumns.Add(mgColl);
 					}
 				}
-				((RegularMeasureGroupDimension) mgdim).Attributes.Add(mgAttribute);
+				mgdim.Attributes.Add(mgAttribute);
 			}
 
 			// add a helper count measure
@@ -401,8 +401,8 @@ namespace AmoTabular
 					MeasureGroupAttribute mgAttribute = new MeasureGroupAttribute(targetColumn);
 					mgAttribute.Type = MeasureGroupAttributeType.Granularity;
 					ReferenceMeasureGroupDimension refDim = new ReferenceMeasureGroupDimension();
-					((RegularMeasureGroupDimension) refDim).Attributes.Add(mgAttribute);
-					((MeasureGroupDimension) refDim).CubeDimensionID = targetTable;
+					refDim.Attributes.Add(mgAttribute);
+					refDim.CubeDimensionID = targetTable;
 					refDim.IntermediateCubeDimensionID = sourceTable;
 					refDim.IntermediateGranularityAttributeID = sourceColumn;
 					refDim.Materialization = ReferenceDimensionMaterialization.Regular;
@@ -489,10 +489,10 @@ namespace AmoTabular
 						{
 							targetMeasureGroupAttribute.Type = MeasureGroupAttributeType.Granularity;
 						}
-						((RegularMeasureGroupDimension) targetMeasureGroupDimension).Attributes.Add(targetMeasureGroupAttribute);
+						targetMeasureGroupDimension.Attributes.Add(targetMeasureGroupAttribute);
 					}
 
-					((MeasureGroupDimension) targetMeasureGroupDimension).CubeDimensionID = targetDim.ID;
+					targetMeasureGroupDimension.CubeDimensionID = targetDim.ID;
 					targetMeasureGroupDimension.IntermediateCubeDimensionID = sourceDim.ID;
 					targetMeasureGroupDimension.IntermediateGranularityAttributeID = sourceDimAttribute.ID;
 					targetMeasureGroupDimension.Materialization = ReferenceDimensionMaterialization.Regular;
@@ -533,10 +533,10 @@ namespace AmoTabular
 							{
 								indirectMeasureGrpAttribute.Type = MeasureGroupAttributeType.Granularity;
 							}
-							((RegularMeasureGroupDimension) indirectMeasureGroupDimension).Attributes.Add(indirectMeasureGrpAttribute);
+							indirectMeasureGroupDimension.Attributes.Add(indirectMeasureGrpAttribute);
 						}
 
-						((MeasureGroupDimension) indirectMeasureGroupDimension).CubeDimensionID = rel2.ToRelationshipEnd.DimensionID;
+						indirectMeasureGroupDimension.CubeDimensionID = rel2.ToRelationshipEnd.DimensionID;
 						indirectMeasureGroupDimension.IntermediateCubeDimensionID = rel2.FromRelationshipEnd.DimensionID;
 						indirectMeasureGroupDimension.IntermediateGranularityAttributeID = rel2.FromRelationshipEnd.Attributes[0].AttributeID;
 						indirectMeasureGroupDimension.Materialization = ReferenceDimensionMaterialization.Indirect;

@@ -202,16 +202,16 @@ namespace AmoTabular
 				else
 				{
 					// for each dimension attribute add a corresponding measure group attribute
-					foreach (DataItem dim in dimAttribute.KeyColumns)
+					foreach (DataItem dimKeyColumn in dimAttribute.KeyColumns)
 					{
 						// This cast assumes a ColumnBinding. At this point every attribute except
 						// the row number came from a query column, and the row number is handled
 						// in the branch above.
-						DataItem mgColl = new DataItem(new ColumnBinding(tableName, ((ColumnBinding) dim.Source).ColumnID));
-						mgColl.DataType = dim.DataType;
-						mgColl.NullProcessing = NullProcessing.Preserve;
-						mgColl.InvalidXmlCharacters = InvalidXmlCharacters.Remove;
-						mgAttribute.KeyColumns.Add(mgColl);
+						DataItem mgKeyColumn = new DataItem(new ColumnBinding(tableName, ((ColumnBinding) dimKeyColumn.Source).ColumnID));
+						mgKeyColumn.DataType = dimKeyColumn.DataType;
+						mgKeyColumn.NullProcessing = NullProcessing.Preserve;
+						mgKeyColumn.InvalidXmlCharacters = InvalidXmlCharacters.Remove;
+						mgAttribute.KeyColumns.Add(mgKeyColumn);
 					}
 				}
 				mgdim.Attributes.Add(mgAttribute);
